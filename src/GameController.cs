@@ -127,9 +127,10 @@ public class GameController : MonoBehaviour
 
     void Update()
     {
-        // playerDead is reread each frame from CarController, which overwrites the flag that
-        // OnLevelFail and OnLevelComplete set on the frame before.
-        playerDead = CarController.instance.IsPlayerDead();
+        // playerDead follows CarController until OnLevelFail or OnLevelComplete sets it, and then
+        // stays set.
+        if (!playerDead)
+            playerDead = CarController.instance.IsPlayerDead();
 
         if (levelComplete == null)
         {
@@ -260,12 +261,12 @@ public class GameController : MonoBehaviour
     private void ShowRateUsPanel()
     {
         noOfGamesPlayed = PlayerPrefs.GetInt("NoOfGamesPlayed");
-        int isRated = PlayerPrefs.GetInt("Rated");
-        int isRateLater = PlayerPrefs.GetInt("RateLater");
-        int isNevereRate = PlayerPrefs.GetInt("NeverRate");
+        int isRated = PlayerPrefs.GetInt("Rated", -1);
+        int isRateLater = PlayerPrefs.GetInt("RateLater", -1);
+        int isNevereRate = PlayerPrefs.GetInt("NeverRate", -1);
 
         // The rating keys use 0 to mean the choice was made, 1 to mean it was not, and -1 when the
-        // key was never set (this relies on the caller-provided default). Before any choice, the
+        // key was never set (the default given above). Before any choice, the
         // panel shows on every third completed game from the third on (3, 6, 9...).
         if (isRated == -1 && isRateLater == -1 && isNevereRate == -1)
         {
@@ -453,8 +454,7 @@ public class GameController : MonoBehaviour
 
     public IEnumerator OnLevelComplete()
     {
-        // Setting playerDead stops a second call from scoring twice, but Update refreshes the flag
-        // from CarController on the next frame.
+        // Setting playerDead stops a second call, or a later OnLevelFail, from scoring again.
         if (!playerDead)
         {
             isFailed = false;
@@ -517,6 +517,7 @@ public class GameController : MonoBehaviour
             timer += Time.deltaTime;
         }
         score = target;
+        totalPointsText.text = "Total Points: " + score;
     }
 
     IEnumerator FailScoreCounter(int target)
@@ -532,6 +533,7 @@ public class GameController : MonoBehaviour
             timer += Time.deltaTime;
         }
         score = target;
+        failTotalPointsText.text = "Total Points: " + score;
     }
 
     IEnumerator LoadNextScene(string sceneName)
