@@ -60,7 +60,7 @@ public static class Host
                 car.SendMessage("OnTriggerEnter", new GameObject(tag) { tag = tag }.AddComponent<Collider>());
                 break;
             case "quit":
-                GameController.instance.gameObject.SendMessage("OnApplicationQuit");
+                GameObject.Find("GameController")?.SendMessage("OnApplicationQuit");
                 return false;
             default:
                 MethodInfo handler = typeof(GameController).GetMethod(words[0], Type.EmptyTypes);
@@ -137,19 +137,19 @@ public static class Host
         {
             now[obj.name] = obj.activeSelf ? "shown" : "hidden";
             Text text = obj.GetComponent<Text>();
-            if (text != null && text.text != null)
-                now[obj.name + " text"] = text.text;
+            if (text != null)
+                now[obj.name + " text"] = text.text ?? "";
             Image image = obj.GetComponent<Image>();
             if (image != null)
                 now[obj.name + " fill"] = image.fillAmount.ToString("0.0");
             Animator animator = obj.GetComponent<Animator>();
-            if (animator != null && (animator.GetBool("In") || animator.GetBool("Out")))
-                now[obj.name + " indicator"] = animator.GetBool("In") ? "In" : "Out";
+            if (animator != null)
+                now[obj.name + " indicator"] = animator.GetBool("In") ? "In" : animator.GetBool("Out") ? "Out" : "";
             if (obj.tag == "Player")
                 now[obj.name + " angle"] = obj.transform.eulerAngles.z.ToString("0");
         }
         foreach (KeyValuePair<string, string> item in now)
-            if (!screen.TryGetValue(item.Key, out string before) || before != item.Value)
+            if (screen.GetValueOrDefault(item.Key, "") != item.Value)
                 Console.WriteLine(item.Key + ": " + item.Value);
         foreach (string key in screen.Keys)
             if (!now.ContainsKey(key))
