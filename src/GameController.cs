@@ -485,6 +485,7 @@ public class GameController : MonoBehaviour
             yield return new WaitForSeconds(1f);
             audioSource.PlayOneShot(goodJob);
             levelFinish.SetActive(true);
+            yield return new WaitForSeconds(1.5f);
      
             StartCoroutine(ScoreCounter(totalPoints));
   

@@ -120,7 +120,7 @@ public class GameTests
     {
         Start();
         Run("coin", "coin", "coin", "coin", "takeoff", "OnLeanForwardPointerDown", "wait 2", "OnLeanForwardPointerUp",
-            "land", "wait 0.1", "takeoff", "wait 5.8", "land", "wait 0.1", "finish", "wait 5.9");
+            "land", "wait 0.1", "takeoff", "wait 5.8", "land", "wait 0.1", "finish", "wait 7.4");
         Assert.Equal(1475, PlayerPrefs.GetInt("NetWorth"));
         Assert.Equal(new[] { "Coins       : 4", "Airtime     : 7sec", "Stunts      : X2", "Level Bonus : 1000", "Total Points: 1475" },
             new[] { "coinsText", "airTimeText", "stuntText", "bonusText", "totalPointsText" }.Select(Text));
