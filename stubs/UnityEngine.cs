@@ -187,13 +187,12 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public bool isKinematic;
-        public float mass = 1;
         public Vector3 angularVelocity;
 
-        // One physics step of torque, capped at the engine's default maximum of 7 rad/s.
+        // One physics step of torque on a body of unit mass, capped at the engine's default maximum of 7 rad/s.
         public void AddTorque(Vector3 torque)
         {
-            angularVelocity = angularVelocity + torque * (0.02f / mass);
+            angularVelocity = angularVelocity + torque * 0.02f;
             float speed = angularVelocity.magnitude;
             if (speed > 7)
                 angularVelocity = angularVelocity * (7 / speed);
