@@ -242,7 +242,7 @@ public class GameController : MonoBehaviour
 
     public void SetExplosion(Vector3 pos)
     {
-        GameObject objExplosion = (GameObject)Instantiate(bigExplosion, pos, bigExplosion.transform.rotation);
+        GameObject objExplosion = Instantiate(bigExplosion, pos, bigExplosion.transform.rotation);
         PlaySoundEffect("Destroy");
         // The explosion object is removed after 4 seconds so repeated blasts do not pile up.
         Destroy(objExplosion, 4);
