@@ -347,7 +347,7 @@ public class GameController : MonoBehaviour
 
     public void OnPause()
     {
-        GameObject.Find("EngineSound").gameObject.SetActive(false);
+        GameObject.Find("EngineSound").SetActive(false);
         // With timeScale at 0, Time.deltaTime is also 0, so the countdown, the torque and the
         // WaitForSeconds coroutines all pause until OnResume sets it back to 1.
         Time.timeScale = 0;

@@ -112,8 +112,6 @@ namespace UnityEngine
                 Engine.scene.Add(this);
         }
 
-        public GameObject gameObject => this;
-
         public void SetActive(bool value) { activeSelf = value; }
 
         public T GetComponent<T>()
